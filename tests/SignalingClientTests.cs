@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using SecureRemoteWinUI;
 using Xunit;
 
 namespace SecureRemoteWinUI.Tests
